@@ -591,7 +591,7 @@ internal sealed class Dialogue : Form
                 {
                     if (dialog.ShowDialog(form) != DialogResult.OK) return;
                     try { stage(Correction.ReadFile(dialog.FileName)); }
-                    catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException || ex is ArgumentException || ex is InvalidOperationException) { MessageBox.Show(form, "修正ファイルを読み込めません。JSON形式と修正前後の項目を確認してください。", "補正登録単語"); }
+                    catch (Exception ex) when (ex is IOException || ex is InvalidDataException || ex is UnauthorizedAccessException || ex is ArgumentException || ex is InvalidOperationException) { MessageBox.Show(form, "修正ファイルを読み込めません。JSON形式と修正前後の項目を確認してください。", "補正登録単語"); }
                 }
             };
             delete.Click += delegate { DataGridViewRow row = grid.CurrentRow; if (row != null && !row.IsNewRow) grid.Rows.Remove(row); };
