@@ -75,7 +75,8 @@ def answer_steps(request):
                       (opts.late_result if late else RESULT_GAP, say("result", "ok", reply))]
         else:
             steps.append((0, say("", "ok", reply)))
-        return steps
+        if not opts.clip_too:
+            return steps
 
     def ack():
         with lock:
@@ -256,6 +257,7 @@ def main():
         help="correction pair offered when BEFORE is in the request text (repeatable)")
     add("--late-reply", type=seconds, metavar="S", help="clip route: post local_agent_result S seconds after the ack")
     add("--late-result", type=seconds, metavar="S", help="first answered two-stage request: result S seconds after waiting")
+    add("--clip-too", action="store_true", help="windows-local-v1 requests: also answer by the clip route (ack and local_agent_result)")
     add("--first-unanswered", action="store_true", help="give the first voice_request no answer at all")
     add("--delay", type=seconds, default=0, metavar="S",
         help="seconds before answering (default 0: before the POST returns, as --wire-test needs)")
