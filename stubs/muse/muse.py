@@ -123,7 +123,7 @@ def take_request(body):
     if unanswered:
         return log("left unanswered (--first-unanswered): " + rid)
     steps = answer_steps(request)
-    run_steps([(opts.delay, steps[0][1])] + steps[1:], True)
+    run_steps(steps, True)
 
 
 class Handler(BaseHTTPRequestHandler):
@@ -259,8 +259,6 @@ def main():
     add("--late-result", type=seconds, metavar="S", help="first answered two-stage request: result S seconds after waiting")
     add("--clip-too", action="store_true", help="windows-local-v1 requests: also answer by the clip route (ack and local_agent_result)")
     add("--first-unanswered", action="store_true", help="give the first voice_request no answer at all")
-    add("--delay", type=seconds, default=0, metavar="S",
-        help="seconds before answering (default 0: before the POST returns, as --wire-test needs)")
     opts = parser.parse_args()
     if not 0 <= opts.port <= 65535:
         parser.error("--port must be 0..65535")
