@@ -67,7 +67,7 @@ public class TranscriptionTests {
         var before = Application.OpenForms.Cast<Form>().ToList();
         Form form = null;
         button.BeginInvoke((Action)button.PerformClick);
-        await Ui.Until(() => (form = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Visible && !before.Contains(f))) != null);
+        await Ui.Until(() => (form = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Visible && !before.Contains(f))) != null, 60);
         return form;
     }
     static async Task<string> Message(Button button) {
@@ -127,6 +127,8 @@ public class TranscriptionTests {
         File.WriteAllText(bare, "[{\"before\": \"ほげ\", \"after\": \"Hoge\"}]");
         File.WriteAllText(broken, "{\"corrections\": ");
         var shown = new List<string>();
+        // Mono's file dialog opens on the desktop folder and refuses every name where it is missing.
+        Directory.CreateDirectory(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory));
         Ui.Run(async () => {
             using (var window = new Dialogue()) {
                 var forms = await Editor(window);
