@@ -435,7 +435,7 @@ internal sealed class Dialogue : Form
                 twoStageSetting.Checked = object.Equals(Wire.Get(raw, "two_stage"), true);
             }
         }
-        catch (IOException) { } catch (UnauthorizedAccessException) { } catch (ArgumentException) { }
+        catch (IOException) { } catch (InvalidDataException) { } catch (UnauthorizedAccessException) { } catch (ArgumentException) { }
         // Each accepted value divides evenly by 50 and gives 6..60, inside the slider range (650
         // gives 13).
         timing.Value = end / 50;
@@ -489,7 +489,7 @@ internal sealed class Dialogue : Form
             // Files over 64 KiB are ignored, which bounds parsing work at startup.
             if (File.Exists(path) && new FileInfo(path).Length <= 65536) corrections.AddRange(Correction.ReadFile(path));
         }
-        catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException || ex is ArgumentException || ex is InvalidOperationException) { }
+        catch (Exception ex) when (ex is IOException || ex is InvalidDataException || ex is UnauthorizedAccessException || ex is ArgumentException || ex is InvalidOperationException) { }
     }
     /// <summary>
     /// Called on every shelf poll. It merges new correction pairs from the shelf into the in-memory
@@ -845,7 +845,7 @@ internal sealed class Dialogue : Form
             // shorter than the limit but never longer.
             if (name != null && ValidAvatarName(name)) avatarName = name.Trim();
         }
-        catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException || ex is ArgumentException || ex is InvalidOperationException) { }
+        catch (Exception ex) when (ex is IOException || ex is InvalidDataException || ex is UnauthorizedAccessException || ex is ArgumentException || ex is InvalidOperationException) { }
     }
     /// <summary>
     /// An empty or blank input stores an empty name, and AvatarLabel then shows the default label.
@@ -931,7 +931,7 @@ internal sealed class Dialogue : Form
         devices.BeginUpdate();
         devices.Items.Clear();
         devices.Items.AddRange(values);
-        devices.SelectedIndex = Math.Max(0, Array.FindIndex(values, x => x.Name == old));
+        devices.SelectedIndex = values.Length == 0 ? -1 : Math.Max(0, Array.FindIndex(values, x => x.Name == old));
         devices.EndUpdate();
         output.Text = "出力（Windows既定）：" + SystemAudio.DefaultName(DataFlow.Render);
         audioTips.SetToolTip(output, output.Text);

@@ -64,6 +64,47 @@ public class WindowTests {
     }
 
     [Fact]
+    public void CorruptSettingsFileKeepsOnlyItsOwnDefaults() {
+        string dir = Path.Combine(Home(), "UchinokoVoiceDialogue");
+        Directory.CreateDirectory(dir);
+        var good = new Dictionary<string, string> {
+            { "audio-settings.json", "{\"end_ms\": 1500}" },
+            { "display-settings.json", "{\"avatar_name\": \"Mina\"}" },
+            { "muse-corrections.json", "[{\"before\": \"how\", \"after\": \"Howdy\"}]" } };
+        Ui.Run(async () => {
+            foreach (string corrupt in good.Keys) {
+                foreach (var file in good) File.WriteAllText(Path.Combine(dir, file.Key), file.Key == corrupt ? "this is not json {" : file.Value);
+                using (var window = new Dialogue()) {
+                    Assert.Equal(corrupt == "audio-settings.json" ? 18 : 30, Ui.Get<TrackBar>(window, "timing").Value);
+                    Assert.Equal(corrupt == "display-settings.json" ? "" : "Mina", Ui.Get<string>(window, "avatarName"));
+                    Assert.Equal(corrupt == "muse-corrections.json" ? 0 : 1, Ui.Get<List<Correction>>(window, "corrections").Count);
+                }
+            }
+            await System.Threading.Tasks.Task.Yield();
+        });
+    }
+
+    [Fact]
+    public void WithoutMicrophoneTheWindowOpensAndRefusesToListen() {
+        Home();
+        Environment.SetEnvironmentVariable("WINMM_STUB_INPUT", Path.Combine(Ui.Temp(), "missing.wav"));
+        Ui.Run(async () => {
+            using (var window = new Dialogue()) {
+                window.Show();
+                Assert.Equal(-1, Ui.Get<ComboBox>(window, "devices").SelectedIndex);
+                Ui.Find<Button>(window, "会話をはじめる").PerformClick();
+                await Ui.Until(() => Ui.Get<Label>(window, "state").Text == "マイクを使えません");
+                Ui.OnDialog("音声設定", settings => {
+                    Ui.Find<Button>(settings, "音声チェック").PerformClick();
+                    Assert.Equal(1, Application.OpenForms.Cast<Form>().Count(f => f.Visible && f != window));
+                    settings.Close();
+                });
+                Ui.Find<Button>(window, "音声設定").PerformClick();
+            }
+        });
+    }
+
+    [Fact]
     public void SoundCheckRecordsAndPlaysBackAtPlaybackGain() {
         Home();
         string input = Ui.Speech("testing the microphone one two three"), output = Ui.Temp();
