@@ -15,7 +15,7 @@ using Xunit;
 
 public class SpeakerTests {
     static string Line(int n) { return "Sample " + n + ", this is how my voice sounds today."; }
-    const string Phrase = "how are you doing today my friend";
+    const string Phrase = "how are you";
 
     static string Q(string path) { return "\"" + path + "\""; }
     static string ProfilePath(string root) { return Path.Combine(root, "UchinokoVoiceDialogue", "speaker-profile-v2.dpapi"); }
@@ -125,19 +125,26 @@ public class SpeakerTests {
         Assert.Equal("この発話はMuseに送りませんでした。", rejected);
         var stages = File.ReadAllLines(Timing(root)).Select(l => l.Split(' ').Last()).Where(s => s == "send" || s == "speaker_rejected");
         Assert.Equal(new[] { "send", "speaker_rejected" }, stages);
-        Assert.Single(museLog.Split('\n'), l => l.StartsWith("voice_request"));
+        Assert.Contains("text=\"how are you\"", Assert.Single(museLog.Split('\n'), l => l.StartsWith("voice_request")));
     }
 
     [Fact]
     public void IsolationSwitchAdmitsTheEnrolledVoiceOverABackgroundOnly() {
-        string dir = Ui.Temp(), output, other = Ui.Speech("the other person keeps talking in the background about the weather and the news", 16000, "en+f3 -p 80");
+        string dir = Ui.Temp(), output, words = Ui.Speech(Phrase), other = Ui.Speech("the other person keeps talking in the background about the weather and the news", 16000, "en+gustave -p 70");
         Func<string, string> file = name => Path.Combine(dir, name);
         Ui.Exec("sox", Q(Ui.Speech(Line(1))) + " -t raw " + Q(file("reference")) + " trim 0.2 3");
         Ui.Exec("sox", Q(other) + " -t raw " + Q(file("background")));
-        Ui.Exec("sox", "-m " + Q(Ui.Speech(Phrase)) + " " + Q(other) + " -t raw " + Q(file("mix")));
+        Ui.Exec("sox", "-m " + Q(words) + " " + Q(other) + " -t raw " + Q(file("mix")));
         var env = new Dictionary<string, string> { { "MUSE", "off" }, { "IRODORI", "off" } };
         Assert.True(Ui.Start(out output, env, "--isolation-test", file("reference"), file("mix"), file("background"), file("result.wav")) == 0, output);
-        Assert.True(new FileInfo(file("result.wav")).Length > 44 + 32000);
+        Assert.True(Ui.Start(out output, env, "--transcribe-test", file("result.wav"), Path.Combine(Ui.App, "ggml-small-q5_1.bin"), Path.Combine(Ui.App, "ffmpeg.exe"), Phrase) == 0, output);
+        // Laid over the mix where it came from, the result keeps under half the RMS of the background speaking alone after the words.
+        short[] mix = WindowTests.Samples(file("mix"), 0), result = WindowTests.Samples(file("result.wav"));
+        int first = Array.FindIndex(result, x => x != 0), at = Enumerable.Range(0, mix.Length).First(p => Enumerable.Range(0, 32).All(k => mix[p + k] == result[first + k])) - first;
+        int end = WindowTests.Samples(words).Length;
+        double kept = 0, alone = 0;
+        for (int i = end; i < mix.Length; i++) { alone += mix[i] * (double)mix[i]; if (i - at >= 0 && i - at < result.Length) kept += result[i - at] * (double)result[i - at]; }
+        Assert.True(kept < alone / 4, kept + " of " + alone);
         Assert.Equal(9, Ui.Start(out output, env, "--isolation-test", file("reference"), file("background"), file("background"), file("again.wav")));
         Assert.False(File.Exists(file("again.wav")));
     }

@@ -76,7 +76,7 @@ def voice_lags(best, lag, r):
 def embed(x):
     rms, power, best, lag, r = analyse(x, np.zeros(HOP))
     v = voiced(rms, best, max(.003, .05 * np.percentile(rms, 95))) if len(rms) else rms > 0
-    if v.sum() < 25: return None                        # under 0.5 s of voice
+    if v.sum() < 20: return None                        # under 0.4 s of voice
     logp = np.log(power[v] + 1e-10)
     blocks = [smooth(logp[:, 1:513].reshape(-1, 256, 2).mean(2).mean(0), 9),
               smooth(np.log(power[v] @ MEL.T + 1e-10).mean(0), 21),
@@ -85,39 +85,35 @@ def embed(x):
     return np.concatenate([b / (np.linalg.norm(b) + 1e-12) * np.sqrt(w) for b, w in zip(blocks, WEIGHTS)])
 
 class Stream:
-    """Isolation: keeps the frames whose short context (the last CONTEXT voiced frames) sounds like
-    the reference voice and zeroes the rest; up to HANG - 1 unvoiced frames after a kept one are
-    kept too (consonants), and half a second without voice starts a new context. Output frames
-    match the input frames one to one, without delay."""
-    CONTEXT, HANG = 8, 6
+    """Isolation: keeps the frames whose short context (the last CONTEXT voiced frames) holds a
+    frame led by the reference voice (its own pitch in the reference's range) and zeroes the rest;
+    up to HANG - 1 unvoiced frames after a kept one are kept too (consonants), and half a second
+    without voice starts a new context. Output frames match the input frames one to one, DELAY
+    frames late, so that the DELAY frames before a kept one are kept too (an onset)."""
+    CONTEXT, HANG, DELAY = 8, 6, 8
     def __init__(self, ref):
         rms, power, best, lag, r = analyse(ref, np.zeros(HOP))
         v = voiced(rms, best, max(.003, .05 * np.percentile(rms, 95))) if len(rms) else rms > 0
         if v.sum() < 25: raise ValueError("reference has too little voice")
         density = pitch_hist(voice_lags(best[v], lag[v], r[v]), .08)   # narrower than in the vector
-        self.weight = np.interp(np.log2(SR / 50.0 / LAGS), PITCH_BINS, density / density.max())
+        weight = np.interp(np.log2(SR / 50.0 / LAGS), PITCH_BINS, density / density.max())
+        # A voice falls below its reading pitch at a phrase's end: the range reaches 0.3 octave lower.
+        self.weight = np.array([weight[(LAGS >= L * 2 ** -.3) & (LAGS <= L)].max() for L in LAGS])
         self.floor = max(.003, .05 * np.percentile(rms[v], 50))
-        self.lead, self.history, self.hang, self.gap = np.zeros(HOP), [], 0, 0
-    def like(self, best, lag, r):
-        """1 when the frame's own pitch is in the reference's range, or when the autocorrelation
-        is strong at a reference period that is not a multiple of the frame's own (shorter) period
-        (the reference voice under a louder one), else 0."""
-        if self.weight[lag - LMIN] >= .5: return 1.0
-        j = int(np.argmax(r * self.weight)); ratio = (j + LMIN) / lag
-        multiple = round(ratio) >= 2 and abs(ratio - round(ratio)) < .12
-        return float(r[j] >= .4 and r[j] >= .6 * best and not multiple)
+        self.lead, self.delayed, self.history, self.hang, self.gap = np.zeros(HOP), np.zeros(HOP * self.DELAY), [], 0, 0
     def push(self, x):
         rms, power, best, lag, r = analyse(x, self.lead)
         self.lead = np.concatenate([self.lead, x])[-HOP:]
-        out = np.zeros(len(x))
+        y = np.concatenate([self.delayed, x]); self.delayed = y[len(x):]
+        out, D = np.zeros(len(x)), self.DELAY
         for i in range(len(rms)):
             if rms[i] > self.floor and best[i] > .45:
-                self.history = (self.history + [self.like(best[i], lag[i], r[i])])[-self.CONTEXT:]
-                self.hang, self.gap = (self.HANG if np.mean(self.history) >= .35 else 0), 0
+                self.history = (self.history + [self.weight[lag[i] - LMIN] >= .5])[-self.CONTEXT:]
+                self.hang, self.gap = (self.HANG + D if max(self.history) else max(0, min(self.hang - 1, D))), 0
             else:
                 self.hang, self.gap = max(0, self.hang - 1), self.gap + 1
                 if self.gap >= 25: self.history = []    # half a second without voice: new context
-            if self.hang > 0: out[i * HOP:(i + 1) * HOP] = x[i * HOP:(i + 1) * HOP]
+            if self.hang > 0: out[i * HOP:(i + 1) * HOP] = y[i * HOP:(i + 1) * HOP]
         return out
 
 def reply(req, state):
