@@ -175,7 +175,7 @@ internal sealed class Shelf : IDisposable {
     public async Task PlayPcCore(string id, string text, Func<int> currentVolume,
             Action onPlaying, CancellationToken outer) {
         var enqueueUrl = new Uri(url, "/voice/pc");
-        var receiptUrl = new Uri(url, "/voice/pc?request_id=" + id);
+        var receiptUrl = new Uri(url, "/voice/pc?request_id=" + Uri.EscapeDataString(id));
         var sound = false;
         var volume = currentVolume();
         var pcLiveVolume = false;
