@@ -1,6 +1,6 @@
 #!/usr/bin/env python3
 # Stand-in for the Muse companion host that UchinokoVoiceDialogue talks to over loopback HTTP,
-# written from what the program calls (src/VoiceExtension.cs: Wire, Shelf; src/Program.cs: RunTurn,
+# written from what the program calls (src/VoiceExtension.cs: Wire, Shelf; src/Dialogue.cs: RunTurn,
 # PlayLocalTurn). It is not the real host: it keeps the voice-dialogue-knock-v1 shelf in memory,
 # answers each voice_request on that shelf itself, and fakes clip jobs, receipts and playback on
 # this PC. Python 3 standard library only; it binds 127.0.0.1 only. See --help for the options.
