@@ -188,7 +188,7 @@ internal sealed class Dialogue : Form
     private int fixturePlayed;
     /// <summary>
     /// Non-null while a turn runs and owned by RunTurn, which disposes it and nulls it in its
-    /// finally block; Pump, Start, Button and OpenAudioSettings all treat non-null as busy.
+    /// finally block; Pump, Start, UpdateButtons and OpenAudioSettings all treat non-null as busy.
     /// </summary>
     private CancellationTokenSource turn;
     private bool session;
@@ -782,9 +782,9 @@ internal sealed class Dialogue : Form
             }
         }
         if (!persist) return;
-        // Pretends a session is running only to see the enabled states Button produces; it is
-        // cleared again at the end.
-        session = true; Button();
+        // Pretends a session is running only to see the enabled states UpdateButtons produces; it
+        // is cleared again at the end.
+        session = true; UpdateButtons();
         if (settings.Enabled || !micVolume.Enabled || !playbackVolume.Enabled) throw new Exception("volume unavailable during call");
         micVolume.Value = 75; playbackVolume.Value = 45;
         if (micGain != 75 || voiceGain != 45) throw new Exception("volume not applied");
@@ -794,7 +794,7 @@ internal sealed class Dialogue : Form
         // its sliders.
         using (Dialogue reloaded = new Dialogue())
             if (reloaded.micVolume.Value != 75 || reloaded.playbackVolume.Value != 45) throw new Exception("volume not reloaded");
-        session = false; Button();
+        session = false; UpdateButtons();
     }
     /// <summary>
     /// Self-check that the device and audio controls were moved into the settings dialog, that the
@@ -981,7 +981,7 @@ internal sealed class Dialogue : Form
     /// controls stay locked while either is active, and the toggle stays usable during a session so
     /// the user can always stop.
     /// </summary>
-    private void Button()
+    private void UpdateButtons()
     {
         settings.Enabled = !session && turn == null;
         mute.Enabled = session;
@@ -1012,7 +1012,7 @@ internal sealed class Dialogue : Form
         localReady = false;
         session = true; monitorId = Guid.NewGuid().ToString("N");
         muted = false; mute.Text = "ミュート";
-        TraceTurn(monitorId, "session_started"); Button();
+        TraceTurn(monitorId, "session_started"); UpdateButtons();
         nextCapture = DateTimeOffset.UtcNow; tick.Start();
     }
     /// <summary>
@@ -1033,7 +1033,7 @@ internal sealed class Dialogue : Form
     {
         if (session) TraceTurn(monitorId, "session_stopped");
         session = false; tick.Stop(); CloseMic();
-        if (turn != null) turn.Cancel(); Button();
+        if (turn != null) turn.Cancel(); UpdateButtons();
         ShowState("会話を終了", "マイクは停止しました。送信済みの返答は取り消しません。", Soft);
     }
 
@@ -1435,7 +1435,7 @@ internal sealed class Dialogue : Form
             // ms after any other ending.
             try { File.Delete(wav); } catch (IOException) { } catch (UnauthorizedAccessException) { }
             phase = "idle";
-            turn = null; lifetime.Dispose(); nextCapture = DateTimeOffset.UtcNow.AddMilliseconds(settled ? 250 : 1200); if (!closing) Button();
+            turn = null; lifetime.Dispose(); nextCapture = DateTimeOffset.UtcNow.AddMilliseconds(settled ? 250 : 1200); if (!closing) UpdateButtons();
         }
     }
 
