@@ -53,16 +53,16 @@ internal static class Wire {
     /// <summary>
     /// A new serializer is made for each call, with an 8 MiB length cap and a nesting limit of 32.
     /// </summary>
-    private static JavaScriptSerializer J() {
+    private static JavaScriptSerializer Serializer() {
         return new JavaScriptSerializer { MaxJsonLength = 8 * 1024 * 1024, RecursionLimit = 32 };
     }
-    public static string Encode(object x) { return J().Serialize(x); }
+    public static string Encode(object x) { return Serializer().Serialize(x); }
     /// <summary>
     /// Returns null when the text is valid JSON but not an object, such as an array or a number.
     /// Parse failures become InvalidDataException, so callers only need to catch one type.
     /// </summary>
     public static IDictionary<string, object> Obj(string s) {
-        try { return J().DeserializeObject(s) as IDictionary<string, object>; }
+        try { return Serializer().DeserializeObject(s) as IDictionary<string, object>; }
         catch (ArgumentException) { throw new InvalidDataException("JSONの形式が不正です。"); }
         catch (InvalidOperationException) { throw new InvalidDataException("JSONの形式が不正です。"); }
     }
