@@ -32,12 +32,12 @@ internal static class Wire {
     /// needs both local and twoStage, and the waveform is sent only if its raw bytes number at most
     /// 2048.
     /// </summary>
-    public static string VoiceBody(string id, string speech, DateTimeOffset at, object hints, byte[] webp, bool local = false, bool twoStage = false) {
+    public static string VoiceBody(string id, string speech, DateTimeOffset at, object traits, byte[] webp, bool local = false, bool twoStage = false) {
         var value = Request(id, speech, at);
         if (local) value["playback"] = "windows-local-v1";
         if (local && twoStage) value["two_stage"] = true;
         value["want_correction_feedback"] = true;
-        if (hints != null) value["voice_traits"] = hints;
+        if (traits != null) value["voice_traits"] = traits;
         if (webp != null && webp.Length <= 2048) value["voice_waveform"] = new {
             mime = "image/webp", encoding = "base64", data = Convert.ToBase64String(webp)
         };
