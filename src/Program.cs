@@ -319,10 +319,10 @@ static class VoiceExtras
         // Each 640-byte chunk holds 320 samples, which is 20 ms; a trailing partial chunk is
         // ignored.
         int chunks = pcm.Length / 640; var rms = new double[chunks];
-        for (int c = 0, j; c < chunks; c++)
+        for (int c = 0; c < chunks; c++)
         {
             double sum = 0;
-            for (j = 0; j < 320; j++) { double x = Sample(pcm, c * 320 + j) / 32768.0; sum += x * x; }
+            for (int j = 0; j < 320; j++) { double x = Sample(pcm, c * 320 + j) / 32768.0; sum += x * x; }
             rms[c] = Math.Sqrt(sum / 320);
         }
         // Loudness threshold is 15% of the loudest frame's RMS, with a floor of 0.006. For
@@ -346,7 +346,7 @@ static class VoiceExtras
         // image.
         if (!File.Exists(ffmpeg) || pcm == null || pcm.Length < 640 || token.IsCancellationRequested) return null;
         string stem = Path.Combine(Path.GetTempPath(), "muse-waveform-" + Guid.NewGuid().ToString("N"));
-        string png = stem + ".bmp", webp = stem + ".webp";
+        string bmp = stem + ".bmp", webp = stem + ".webp";
         try
         {
             using (var bitmap = new Bitmap(384, 100, System.Drawing.Imaging.PixelFormat.Format24bppRgb))
@@ -375,14 +375,14 @@ static class VoiceExtras
                     for (int i = x * step; i < Math.Min((x + 1) * step, count); i++) { int v = Sample(pcm, i); low = Math.Min(low, v); high = Math.Max(high, v); }
                     if (low != 0 || high != 0) graphics.DrawLine(wave, 14 + x, 51 - high * 29 / peak, 14 + x, 51 - low * 29 / peak);
                 }
-                bitmap.Save(png, System.Drawing.Imaging.ImageFormat.Bmp);
+                bitmap.Save(bmp, System.Drawing.Imaging.ImageFormat.Bmp);
             }
             // Tries narrower widths in turn until the WebP fits within ImageLimit. Each attempt
             // overwrites the same output file.
             foreach (int width in new[] { 384, 288, 208, 160 })
             {
                 if (token.IsCancellationRequested) return null;
-                using (var process = Process.Start(new ProcessStartInfo(ffmpeg, "-y -nostdin -loglevel error -i \"" + png + "\" -vf scale=" + width + ":-1 -frames:v 1 -c:v libwebp -quality 25 -compression_level 3 \"" + webp + "\"") { UseShellExecute = false, CreateNoWindow = true }))
+                using (var process = Process.Start(new ProcessStartInfo(ffmpeg, "-y -nostdin -loglevel error -i \"" + bmp + "\" -vf scale=" + width + ":-1 -frames:v 1 -c:v libwebp -quality 25 -compression_level 3 \"" + webp + "\"") { UseShellExecute = false, CreateNoWindow = true }))
                 {
                     if (process == null) return null;
                     // Polling every 25 ms lets cancellation stop the converter quickly. Each
@@ -405,22 +405,22 @@ static class VoiceExtras
             return null;
         }
         catch (Exception ex) when (ex is System.IO.IOException || ex is UnauthorizedAccessException || ex is ArgumentException || ex is InvalidOperationException || ex is System.ComponentModel.Win32Exception || ex is ExternalException) { return null; }
-        finally { foreach (string p in new[] { png, webp }) try { File.Delete(p); } catch (IOException) { } catch (UnauthorizedAccessException) { } }
+        finally { foreach (string p in new[] { bmp, webp }) try { File.Delete(p); } catch (IOException) { } catch (UnauthorizedAccessException) { } }
     }
     public static void Check(string ffmpeg)
     {
         byte[] pcm = new byte[64000];
         // Two seconds of 16 kHz sine at amplitude 7000, with a silent stretch in the middle.
         for (int i = 0; i < pcm.Length / 2; i++) { short value = i > 13000 && i < 17500 ? (short)0 : (short)(Math.Sin(i * 0.08) * 7000); pcm[2 * i] = (byte)value; pcm[2 * i + 1] = (byte)(value >> 8); }
-        var clock = Stopwatch.StartNew(); byte[] png = Image(pcm, ffmpeg, CancellationToken.None); object traits = Traits(pcm);
+        var clock = Stopwatch.StartNew(); byte[] webp = Image(pcm, ffmpeg, CancellationToken.None); object traits = Traits(pcm);
         // Checks the RIFF and WEBP header bytes, the size cap, that traits are present, and that a
         // silent buffer yields no traits.
-        if (png == null || png.Length > ImageLimit || Encoding.ASCII.GetString(png, 0, 4) != "RIFF" || Encoding.ASCII.GetString(png, 8, 4) != "WEBP" || traits == null || Traits(new byte[32000]) != null) throw new Exception("waveform or traits");
-        string id = Guid.NewGuid().ToString("N"); var body = Wire.Obj(Wire.VoiceBody(id, "テスト", DateTimeOffset.UtcNow, traits, png, false, false));
+        if (webp == null || webp.Length > ImageLimit || Encoding.ASCII.GetString(webp, 0, 4) != "RIFF" || Encoding.ASCII.GetString(webp, 8, 4) != "WEBP" || traits == null || Traits(new byte[32000]) != null) throw new Exception("waveform or traits");
+        string id = Guid.NewGuid().ToString("N"); var body = Wire.Obj(Wire.VoiceBody(id, "テスト", DateTimeOffset.UtcNow, traits, webp, false, false));
         // With these arguments the body must carry voice_waveform and want_correction_feedback
         // true, and it must omit voice_waveform when no image is given.
         if (Wire.Get(body, "voice_waveform") == null || !Equals(Wire.Get(body, "want_correction_feedback"), true) || Wire.Get(Wire.Obj(Wire.VoiceBody(id, "テスト", DateTimeOffset.UtcNow, traits, null, false, false)), "voice_waveform") != null) throw new Exception("waveform switch");
-        File.WriteAllText(Path.Combine(Path.GetTempPath(), "voice-extras-test-result.txt"), "WEBP_BYTES=" + png.Length + "; IMAGE_AND_TRAITS_MS=" + clock.ElapsedMilliseconds + "; " + Wire.Encode(traits));
+        File.WriteAllText(Path.Combine(Path.GetTempPath(), "voice-extras-test-result.txt"), "WEBP_BYTES=" + webp.Length + "; IMAGE_AND_TRAITS_MS=" + clock.ElapsedMilliseconds + "; " + Wire.Encode(traits));
     }
 }
 sealed class Correction
