@@ -49,6 +49,7 @@ internal sealed class Dialogue : Form
     /// whole text from this list after every change to a TurnLine.
     /// </summary>
     private readonly List<TurnLine> history = new List<TurnLine>();
+    private const int HistoryLimit = 40;
     private const int AvatarNameLimit = 40;
     private string avatarName = "";
     /// <summary>
@@ -1277,7 +1278,7 @@ internal sealed class Dialogue : Form
                 // confirmed.
                 attempted = true; safeToResume = false;
                 line = new TurnLine { Id = id, User = speech, SentAt = DateTimeOffset.UtcNow, Note = WaitLabel }; history.Add(line);
-                if (history.Count > AvatarNameLimit) history.RemoveAt(0);
+                if (history.Count > HistoryLimit) history.RemoveAt(0);
                 RenderHistory(); TraceTurn(id, "send"); diag.Text = "接続ID: " + id;
                 ShowState("Museに話しています", "返答中はマイクを一時停止します。", Accent);
                 bool accepted = false;
