@@ -1125,10 +1125,10 @@ internal sealed class Dialogue : Form
                 byte[] output = Convert.FromBase64String(Wire.Str(response, "pcm"));
                 // Isolated audio must be whole 640-byte frames and at most 50 frames (1 second);
                 // anything else is treated as a broken worker reply.
-                if (output.Length % 640 != 0 || output.Length > 640 * 50) throw new IOException("isolation invalid output");
-                for (int offset = 0; offset < output.Length; offset += 640)
+                if (output.Length % VoiceGate.Bytes != 0 || output.Length > VoiceGate.Bytes * 50) throw new IOException("isolation invalid output");
+                for (int offset = 0; offset < output.Length; offset += VoiceGate.Bytes)
                 {
-                    byte[] frame = new byte[640]; Buffer.BlockCopy(output, offset, frame, 0, frame.Length); batch.Add(frame);
+                    byte[] frame = new byte[VoiceGate.Bytes]; Buffer.BlockCopy(output, offset, frame, 0, frame.Length); batch.Add(frame);
                 }
             }
             foreach (byte[] frame in batch)
@@ -1741,9 +1741,9 @@ internal sealed class Dialogue : Form
             }
             else
             {
-                for (int offset = 0; offset + 640 <= real.Length; offset += 640)
+                for (int offset = 0; offset + VoiceGate.Bytes <= real.Length; offset += VoiceGate.Bytes)
                 {
-                    byte[] frame = new byte[640]; Buffer.BlockCopy(real, offset, frame, 0, frame.Length);
+                    byte[] frame = new byte[VoiceGate.Bytes]; Buffer.BlockCopy(real, offset, frame, 0, frame.Length);
                     speech = gate.Push(frame) ?? speech;
                 }
             }
@@ -1780,7 +1780,7 @@ internal sealed class Dialogue : Form
     /// </summary>
     private static byte[] FixtureFrame(int value)
     {
-        byte[] frame = new byte[640];
+        byte[] frame = new byte[VoiceGate.Bytes];
         for (int i = 0; i < frame.Length; i += 2) { frame[i] = (byte)value; frame[i + 1] = (byte)(value >> 8); }
         return frame;
     }
@@ -1813,13 +1813,13 @@ internal sealed class Dialogue : Form
     {
         if (Wire.HasSpeech("（笑）") || Wire.HasSpeech("[笑い声]") || Wire.HasSpeech("……") || !Wire.HasSpeech("ありがとう（笑）") || !Wire.HasSpeech("うん"))
             throw new Exception("non-speech filter");
-        byte[] raw48 = new byte[640 * 2 * 3 / 2];
+        byte[] raw48 = new byte[VoiceGate.Bytes * 2 * 3 / 2];
         for (int i = 0; i < raw48.Length; i += 2) { raw48[i] = 12; raw48[i + 1] = 1; }
         // 1920 bytes is 960 samples, 20 ms at 48 kHz; the factor 3 reduces this to 320 samples,
         // and a constant sample must come through unchanged.
         byte[] resampled = PcmInput.ConvertFrame(raw48, 3);
-        if (resampled.Length != 640 || resampled[0] != 12 || resampled[1] != 1) throw new Exception("48 kHz input conversion");
-        Func<int, byte[]> tone = value => { byte[] frame = new byte[640]; for (int i = 0; i < frame.Length; i += 2) { frame[i] = (byte)value; frame[i + 1] = (byte)(value >> 8); } return frame; };
+        if (resampled.Length != VoiceGate.Bytes || resampled[0] != 12 || resampled[1] != 1) throw new Exception("48 kHz input conversion");
+        Func<int, byte[]> tone = value => { byte[] frame = new byte[VoiceGate.Bytes]; for (int i = 0; i < frame.Length; i += 2) { frame[i] = (byte)value; frame[i + 1] = (byte)(value >> 8); } return frame; };
         VoiceGate gate = new VoiceGate();
         for (int i = 0; i < 100; i++) if (gate.Push(tone(6)) != null || gate.Active) throw new Exception("silence");
         gate.Push(tone(4000)); gate.Push(tone(1));
@@ -1828,7 +1828,7 @@ internal sealed class Dialogue : Form
         if (!gate.Active) throw new Exception("voice onset");
         for (int i = 0; i < 44; i++) if (gate.Push(tone(1)) != null) throw new Exception("pause");
         byte[] wav = gate.Push(tone(1));
-        if (wav == null || wav.Length < 640 * 24 || gate.Active) throw new Exception("endpoint");
+        if (wav == null || wav.Length < VoiceGate.Bytes * 24 || gate.Active) throw new Exception("endpoint");
         for (int i = 0; i < 25; i++) gate.Push(tone(2200));
         for (int i = 0; i < 44; i++) gate.Push(tone(1));
         if (gate.Push(tone(1)) == null) throw new Exception("next turn");
@@ -1860,18 +1860,18 @@ internal sealed class Dialogue : Form
                 byte[] all = File.ReadAllBytes(path);
                 // Pads the input to whole 640-byte frames plus one second of silence so the gate
                 // can close an utterance that runs to the file's end.
-                Array.Resize(ref all, all.Length + 32000 + ((640 - all.Length % 640) % 640));
+                Array.Resize(ref all, all.Length + 32000 + ((VoiceGate.Bytes - all.Length % VoiceGate.Bytes) % VoiceGate.Bytes));
                 VoiceGate turn = new VoiceGate();
                 byte[] match = null;
-                for (int offset = 0; offset < all.Length; offset += 640 * 4)
+                for (int offset = 0; offset < all.Length; offset += VoiceGate.Bytes * 4)
                 {
-                    string block = Convert.ToBase64String(all, offset, Math.Min(640 * 4, all.Length - offset));
+                    string block = Convert.ToBase64String(all, offset, Math.Min(VoiceGate.Bytes * 4, all.Length - offset));
                     IDictionary<string, object> response = worker.Call(new { op = "vx_push", pcm = block }, CancellationToken.None);
                     if (!Equals(Wire.Get(response, "ok"), true)) throw new IOException("Filter frame");
                     byte[] output = Convert.FromBase64String(Wire.Str(response, "pcm"));
-                    for (int i = 0; i < output.Length; i += 640)
+                    for (int i = 0; i < output.Length; i += VoiceGate.Bytes)
                     {
-                        byte[] chunk = new byte[640]; Buffer.BlockCopy(output, i, chunk, 0, chunk.Length);
+                        byte[] chunk = new byte[VoiceGate.Bytes]; Buffer.BlockCopy(output, i, chunk, 0, chunk.Length);
                         byte[] speech = turn.Push(chunk);
                         if (speech != null && Equals(Wire.Get(worker.Call(new { op = "verify", pcm = Convert.ToBase64String(speech), profile = vector, threshold = .3 }, CancellationToken.None), "match"), true)) match = speech;
                     }

@@ -318,7 +318,7 @@ static class VoiceExtras
         if (pcm == null || pcm.Length < 6400) return null;
         // Each 640-byte chunk holds 320 samples, which is 20 ms; a trailing partial chunk is
         // ignored.
-        int chunks = pcm.Length / 640; var rms = new double[chunks];
+        int chunks = pcm.Length / VoiceGate.Bytes; var rms = new double[chunks];
         for (int c = 0; c < chunks; c++)
         {
             double sum = 0;
@@ -344,7 +344,7 @@ static class VoiceExtras
         // Every failure path returns null instead of throwing, and that includes a missing
         // executable, under 640 bytes, cancellation, a timeout, a nonzero exit or an oversize
         // image.
-        if (!File.Exists(ffmpeg) || pcm == null || pcm.Length < 640 || token.IsCancellationRequested) return null;
+        if (!File.Exists(ffmpeg) || pcm == null || pcm.Length < VoiceGate.Bytes || token.IsCancellationRequested) return null;
         string stem = Path.Combine(Path.GetTempPath(), "muse-waveform-" + Guid.NewGuid().ToString("N"));
         string bmp = stem + ".bmp", webp = stem + ".webp";
         try

@@ -148,9 +148,9 @@ internal sealed class VoiceEnrollment : Form {
  /// </summary>
  static byte[] BestReference(byte[] pcm,out double best) {
   best=0; int start=-1;
-  for(int offset=0;offset+96000<=pcm.Length;offset+=640) {
+  for(int offset=0;offset+96000<=pcm.Length;offset+=VoiceGate.Bytes) {
    double total=0; int voiced=0,clipped=0;
-   for(int i=offset;i<offset+96000;i+=640){double e=0;for(int j=i;j<i+640;j+=2){int v=(short)(pcm[j]|(pcm[j+1]<<8));e+=v*(double)v;if(Math.Abs(v)>32000)clipped++;} if(e/320>40000)voiced++;total+=e;}
+   for(int i=offset;i<offset+96000;i+=VoiceGate.Bytes){double e=0;for(int j=i;j<i+VoiceGate.Bytes;j+=2){int v=(short)(pcm[j]|(pcm[j+1]<<8));e+=v*(double)v;if(Math.Abs(v)>32000)clipped++;} if(e/320>40000)voiced++;total+=e;}
    if(voiced<48||clipped>480)continue;
    double score=voiced*Math.Sqrt(total/48000);
    if(score>best){best=score;start=offset;}
