@@ -387,7 +387,7 @@ internal sealed class Dialogue : Form
         // returns OK.
         enroll.Click += delegate { if (!speakerWorker.Installed) { ShowState("話者照合の準備がありません", "候補版の話者照合コンポーネントを確認してください。", Amber); return; } InputChoice device = SelectedInput; if (device == null) return; using (VoiceEnrollment enrollment = new VoiceEnrollment(speakerWorker, device, speakerPath, micGain, legacySpeakerPath)) if (enrollment.ShowDialog(audioSettings) == DialogResult.OK) LoadSpeaker(); };
         words.Click += delegate { EditLexicon(); };
-        outputs.Click += delegate { try { System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("ms-settings:sound") { UseShellExecute = true }); } catch { } };
+        outputs.Click += delegate { try { Process.Start(new ProcessStartInfo("ms-settings:sound") { UseShellExecute = true }); } catch { } };
         // Devices are refreshed on activation only while idle, because RefreshDevices rebuilds the
         // list and would disturb a running capture.
         Activated += delegate { if (!session && turn == null) RefreshDevices(true); };
@@ -1962,12 +1962,12 @@ internal sealed class Dialogue : Form
         }
         try
         {
-            var start = new System.Diagnostics.ProcessStartInfo(useFfmpeg ? ffmpeg : whisperExe, args);
+            var start = new ProcessStartInfo(useFfmpeg ? ffmpeg : whisperExe, args);
             start.UseShellExecute = false; start.CreateNoWindow = true; start.WorkingDirectory = work;
-            using (var process = System.Diagnostics.Process.Start(start))
+            using (var process = Process.Start(start))
             {
                 if (process == null) throw new IOException("文字起こしを起動できません。");
-                System.Diagnostics.Stopwatch timeout = System.Diagnostics.Stopwatch.StartNew();
+                Stopwatch timeout = Stopwatch.StartNew();
                 // Polls every 100 ms so cancellation is seen quickly. After a kill the process
                 // gets 5 seconds to exit; cancellation is reported before the timeout error.
                 while (!process.WaitForExit(100))

@@ -9,6 +9,8 @@
  * asked for feedback.
  */
 using System;
+using System.Collections;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.Drawing;
 using System.Globalization;
@@ -48,17 +50,17 @@ sealed class SpeechWord
     /// Yields a (folded form, Word) pair for every non-blank form of every entry whose Word is
     /// non-blank, so Word also maps to itself.
     /// </summary>
-    static System.Collections.Generic.IEnumerable<System.Collections.Generic.KeyValuePair<string, string>> Pairs(System.Collections.Generic.IEnumerable<SpeechWord> words)
+    static IEnumerable<KeyValuePair<string, string>> Pairs(IEnumerable<SpeechWord> words)
     {
         return words.Where(w => w != null && !string.IsNullOrWhiteSpace(w.Word)).SelectMany(w =>
-            new[] { w.Word, w.Reading, w.Alias }.Where(k => !string.IsNullOrWhiteSpace(k)).Select(k => new System.Collections.Generic.KeyValuePair<string, string>(Fold(k), w.Word)));
+            new[] { w.Word, w.Reading, w.Alias }.Where(k => !string.IsNullOrWhiteSpace(k)).Select(k => new KeyValuePair<string, string>(Fold(k), w.Word)));
     }
     /// <summary>
     /// True when no folded form, compared case-insensitively, maps to two different Words; an empty
     /// list is valid. For example, adding Word "別" with Reading "るるな" folds to "ルルナ", which the
     /// first entry's Reading already claims, so the list becomes invalid.
     /// </summary>
-    public static bool Valid(System.Collections.Generic.IEnumerable<SpeechWord> words)
+    public static bool Valid(IEnumerable<SpeechWord> words)
     {
         return Pairs(words).GroupBy(x => x.Key, StringComparer.OrdinalIgnoreCase).All(g => g.Select(x => x.Value).Distinct().Count() == 1);
     }
@@ -404,7 +406,7 @@ static class VoiceExtras
             }
             return null;
         }
-        catch (Exception ex) when (ex is System.IO.IOException || ex is UnauthorizedAccessException || ex is ArgumentException || ex is InvalidOperationException || ex is System.ComponentModel.Win32Exception || ex is ExternalException) { return null; }
+        catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException || ex is ArgumentException || ex is InvalidOperationException || ex is System.ComponentModel.Win32Exception || ex is ExternalException) { return null; }
         finally { foreach (string p in new[] { bmp, webp }) try { File.Delete(p); } catch (IOException) { } catch (UnauthorizedAccessException) { } }
     }
     public static void Check(string ffmpeg)
@@ -438,16 +440,16 @@ sealed class Correction
     /// <summary>
     /// Reads the lowercase key first and falls back to the capitalised one.
     /// </summary>
-    static string Text(System.Collections.Generic.IDictionary<string, object> d, string a, string b) { string text = Wire.Str(d, a); return text.Length > 0 ? text : Wire.Str(d, b); }
+    static string Text(IDictionary<string, object> d, string a, string b) { string text = Wire.Str(d, a); return text.Length > 0 ? text : Wire.Str(d, b); }
     /// <summary>
     /// Lazy. A null list or one over 100 rows yields nothing, and invalid rows are skipped
     /// silently.
     /// </summary>
-    static System.Collections.Generic.IEnumerable<Correction> Entries(System.Collections.IList rows)
+    static IEnumerable<Correction> Entries(IList rows)
     {
         if (rows != null && rows.Count <= 100) foreach (object row in rows)
         {
-            var d = row as System.Collections.Generic.IDictionary<string, object>;
+            var d = row as IDictionary<string, object>;
             var c = Make(Text(d, "before", "Before"), Text(d, "after", "After"));
             if (c != null) yield return c;
         }
@@ -459,7 +461,7 @@ sealed class Correction
         string raw = File.ReadAllText(path);
         // A bare JSON array is wrapped so it parses as a corrections object.
         if (raw.TrimStart().StartsWith("[")) raw = "{\"corrections\":" + raw + "}";
-        var rows = Wire.Get(Wire.Obj(raw), "corrections") as System.Collections.IList;
+        var rows = Wire.Get(Wire.Obj(raw), "corrections") as IList;
         if (rows == null || rows.Count > 100) throw new InvalidDataException("correction format");
         var items = Entries(rows).ToArray();
         // An empty list returns an empty array, but a non-empty list with no usable row is an
@@ -472,20 +474,20 @@ sealed class Correction
     /// messages that ask for feedback and collects outgoing voice_correction messages. The second
     /// keeps the pairs whose Before appears literally in the matching request's text.
     /// </summary>
-    public static Correction[] FromShelf(System.Collections.Generic.IDictionary<string, object> shelf)
+    public static Correction[] FromShelf(IDictionary<string, object> shelf)
     {
-        System.Collections.IList raw = Wire.Get(shelf, "items") as System.Collections.IList;
+        IList raw = Wire.Get(shelf, "items") as IList;
         if (raw == null || raw.Count > 500) return new Correction[0];
-        var requests = new System.Collections.Generic.Dictionary<string, string>(StringComparer.Ordinal);
-        var received = new System.Collections.Generic.List<System.Collections.Generic.IDictionary<string, object>>();
+        var requests = new Dictionary<string, string>(StringComparer.Ordinal);
+        var received = new List<IDictionary<string, object>>();
         foreach (object possible in raw)
         {
-            var item = possible as System.Collections.Generic.IDictionary<string, object>;
+            var item = possible as IDictionary<string, object>;
             string dir = Wire.Str(item, "dir"), body = Wire.Str(item, "body");
             // Bodies that are empty or over 8000 characters are skipped, as are bodies that fail
             // to parse.
             if (body.Length < 1 || body.Length > 8000) continue;
-            System.Collections.Generic.IDictionary<string, object> shape;
+            IDictionary<string, object> shape;
             try { shape = Wire.Obj(body); } catch (InvalidDataException) { continue; }
             string id = Wire.Str(shape, "id");
             // Requires the expected protocol and an id of 32 lowercase hex characters, the Guid
@@ -496,12 +498,12 @@ sealed class Correction
             if (dir == "in" && kind == "voice_request" && Equals(Wire.Get(shape, "want_correction_feedback"), true)) requests[id] = Wire.Str(shape, "text");
             if (dir == "out" && kind == "voice_correction") received.Add(shape);
         }
-        var result = new System.Collections.Generic.List<Correction>();
+        var result = new List<Correction>();
         foreach (var shape in received)
         {
             string body;
             if (!requests.TryGetValue(Wire.Str(shape, "id"), out body)) continue;
-            foreach (Correction pair in Entries(Wire.Get(shape, "corrections") as System.Collections.IList))
+            foreach (Correction pair in Entries(Wire.Get(shape, "corrections") as IList))
                 if (body.IndexOf(pair.Before, StringComparison.Ordinal) >= 0 && !result.Any(c => c.Before == pair.Before && c.After == pair.After)) result.Add(pair);
         }
         return result.Take(100).ToArray();

@@ -21,7 +21,7 @@ internal sealed class VoiceEnrollment : Form {
  /// are set together with it.
  /// </summary>
  readonly double[][] vectors=new double[7][]; readonly byte[][] references=new byte[7][]; readonly double[] referenceScores=new double[7];
- readonly Label info=new Label{Dock=DockStyle.Fill, TextAlign=System.Drawing.ContentAlignment.MiddleCenter}; readonly AudioPlot plot=new AudioPlot();
+ readonly Label info=new Label{Dock=DockStyle.Fill, TextAlign=ContentAlignment.MiddleCenter}; readonly AudioPlot plot=new AudioPlot();
  readonly ComboBox slots=new ComboBox{Dock=DockStyle.Fill,DropDownStyle=ComboBoxStyle.DropDownList,AccessibleName="録音するサンプル"};
  readonly Button sample=new Button{Text="このサンプルを録る",AutoSize=true}, save=new Button{Text="登録して有効にする",AutoSize=true,Enabled=false}; readonly System.Windows.Forms.Timer timer=new System.Windows.Forms.Timer{Interval=20};
  int recordingSlot=-1;
