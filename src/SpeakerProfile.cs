@@ -36,12 +36,12 @@ internal sealed class SpeakerProfile {
  public void Save(string path) {
   Directory.CreateDirectory(Path.GetDirectoryName(path));
   var data = Wire.Encode(new { model = Model, device = Device, threshold = Threshold, vector = Vector, reference_pcm = Reference == null ? "" : Convert.ToBase64String(Reference) });
-  var protected_data = ProtectedData.Protect(Encoding.UTF8.GetBytes(data), Scope, DataProtectionScope.CurrentUser);
+  var protectedData = ProtectedData.Protect(Encoding.UTF8.GetBytes(data), Scope, DataProtectionScope.CurrentUser);
   var temp = path + "." + Guid.NewGuid().ToString("N") + ".tmp";
   try {
    // CreateNew with a random name never overwrites anything, and Flush(true) pushes the bytes to
    // disk before the swap, so an interrupted save leaves the old profile or the new one.
-   using (var f = new FileStream(temp, FileMode.CreateNew, FileAccess.Write, FileShare.None)) { f.Write(protected_data, 0, protected_data.Length); f.Flush(true); }
+   using (var f = new FileStream(temp, FileMode.CreateNew, FileAccess.Write, FileShare.None)) { f.Write(protectedData, 0, protectedData.Length); f.Flush(true); }
    if (File.Exists(path)) File.Replace(temp, path, null); else File.Move(temp, path);
   } finally { if (File.Exists(temp)) File.Delete(temp); }
  }
