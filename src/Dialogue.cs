@@ -1861,7 +1861,7 @@ internal sealed class Dialogue : Form
                 // Pads the input to whole 640-byte frames plus one second of silence so the gate
                 // can close an utterance that runs to the file's end.
                 Array.Resize(ref all, all.Length + 32000 + ((VoiceGate.Bytes - all.Length % VoiceGate.Bytes) % VoiceGate.Bytes));
-                VoiceGate turn = new VoiceGate();
+                VoiceGate gate = new VoiceGate();
                 byte[] match = null;
                 for (int offset = 0; offset < all.Length; offset += VoiceGate.Bytes * 4)
                 {
@@ -1872,7 +1872,7 @@ internal sealed class Dialogue : Form
                     for (int i = 0; i < output.Length; i += VoiceGate.Bytes)
                     {
                         byte[] chunk = new byte[VoiceGate.Bytes]; Buffer.BlockCopy(output, i, chunk, 0, chunk.Length);
-                        byte[] speech = turn.Push(chunk);
+                        byte[] speech = gate.Push(chunk);
                         if (speech != null && Equals(Wire.Get(worker.Call(new { op = "verify", pcm = Convert.ToBase64String(speech), profile = vector, threshold = .3 }, CancellationToken.None), "match"), true)) match = speech;
                     }
                 }
